@@ -26,12 +26,12 @@ public class FontRenderer : IDisposable
     /// <summary>
     /// The defaults of 40x25 cells at 8x8 px give a 320x200 text texture.
     /// </summary>
-    public FontRenderer(GL gl, int columns = 40, int rows = 25)
+    public FontRenderer(GL gl, int cols = 40, int rows = 25)
     {
         _gl = gl;
-        Columns = columns;
+        Columns = cols;
         Rows = rows;
-        _textureWidth = columns * _charWidth;
+        _textureWidth = cols * _charWidth;
         _textureHeight = rows * _charHeight;
 
         CreateFontTexture();
