@@ -151,11 +151,9 @@ public class DemoEngine : IDisposable
         Console.WriteLine($"[DemoEngine] Resolution: {_renderWidth}x{_renderHeight}");
         Console.WriteLine();
         Console.WriteLine("[Controls]");
-        Console.WriteLine("  1-9    Jump to part 1-9");
-        Console.WriteLine("  0      Jump to part 10");
-        Console.WriteLine("  A      Jump to part 11");
-        Console.WriteLine("  B      Jump to part 12");
-        Console.WriteLine("  C      Jump to part 13");
+        Console.WriteLine("  0-9    Jump to part 0-9");
+        Console.WriteLine("  A-D    Jump to part 10-13");
+        Console.WriteLine("  F, F11 Toggle fullscreen");
         Console.WriteLine("  L      Loop current part");
         Console.WriteLine("  Space  Pause/resume");
         Console.WriteLine("  Esc    Quit");

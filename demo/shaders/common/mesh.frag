@@ -51,12 +51,12 @@ void main()
         vec3 cell = floor(vModelPos * 10.0);
         vec3 f = fract(vModelPos * 10.0);
         float h = hash(cell);
-        N = normalize(N + (vec3(hash(cell + 1.7), hash(cell + 3.1), hash(cell + 5.3)) - 0.5) * 0.5);
+        N = normalize(N + (vec3(hash(cell + 1.7), hash(cell + 3.1), hash(cell + 5.3)) - 0.5) * 0.35);
         // Distance to the nearest tile border, ignoring the axis the surface faces along.
         vec3 e = min(f, 1.0 - f) + step(0.7, abs(vModelNormal));
         float edge = min(min(e.x, e.y), e.z);
         float grout = smoothstep(0.0, 0.08, edge);
-        float twinkle = pow(max(sin(uTime * 6.0 + h * 40.0), 0.0), 30.0);
+        float twinkle = pow(max(sin(uTime * 6.0 + h * 40.0), 0.0), 60.0);
         base = vec3(0.62, 0.64, 0.68) * (0.7 + 0.3 * h) * mix(0.35, 1.0, grout) + twinkle * (1.0 + uBass);
         specPower = 80.0;
         specAmount = 1.2;

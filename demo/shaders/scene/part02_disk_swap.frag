@@ -86,7 +86,7 @@ void main()
         if (q.y >= 0.0 && q.y < 32.0)
         {
             int len = lineLength(3);
-            float cw = 22.0;
+            float cw = 26.0;   // glyphs fill ~80% of their atlas cell
             float total = float(len) * cw + uResolution.x;
             float x = p.x - uResolution.x + mod(uSceneTime * 60.0, total);
             int i = int(floor(x / cw));

@@ -32,7 +32,7 @@ void main()
     if (uTextOnly == 1)
     {
         // Patch-a-tron lines, centred in the lower part, 14 px tall, each on a dark strip.
-        float h = 14.0, cw = 9.0;
+        float h = 14.0, cw = 11.5;
         float top = 250.0 - float(uPatchLines) * (h + 4.0);
         int line = int(floor((p.y - top) / (h + 4.0)));
         float y = p.y - top - float(line) * (h + 4.0);
@@ -84,7 +84,7 @@ void main()
     if (p.y >= 76.0 && p.y < 96.0)
     {
         col *= 0.3;
-        float h = 16.0, cw = 12.0;
+        float h = 16.0, cw = 13.0;
         float total = float(uTagLen) * cw + uResolution.x;
         float x = p.x - uResolution.x + mod(uSceneTime * 50.0, total);
         int i = int(floor(x / cw));

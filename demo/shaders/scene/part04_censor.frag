@@ -57,14 +57,14 @@ void main()
     vec3 col = vec3(0.07, 0.05, 0.07) * (1.2 - length(vUV - 0.5));
 
     // "CENSORED!" centred, pulsing with the bass and a slow sine, shaking in jumps.
-    float h = uResolution.y * (0.22 + 0.03 * sin(uTime * 5.0) + 0.04 * uBass);
-    float cw = h * 0.55;
+    float h = uResolution.y * (0.17 + 0.02 * sin(uTime * 5.0) + 0.03 * uBass);
+    float cw = h * 0.8;
     float jump = floor(uTime * 18.0);
     vec2 shake = (vec2(hash(jump), hash(jump + 5.0)) - 0.5) * uResolution.y * 0.02;
     vec2 q = (px - uResolution * 0.5 - shake) / vec2(cw, h) + vec2(4.5, 0.5);
     if (q.x >= 0.0 && q.x < 9.0 && q.y >= 0.0 && q.y < 1.0)
     {
-        vec2 g = vec2(0.5 + (fract(q.x) - 0.5) * 0.55, q.y);
+        vec2 g = vec2(0.5 + (fract(q.x) - 0.5) * 0.8, q.y);
         float a = texture(uBebasFont, (vec2(WORD[int(q.x)] % 16, WORD[int(q.x)] / 16) + clamp(g, 0.01, 0.99)) / 16.0).a;
         col = mix(col, vec3(0.95, 0.1, 0.12), a);
     }

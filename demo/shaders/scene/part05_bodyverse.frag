@@ -52,14 +52,14 @@ void main()
         float fade = smoothstep(0.0, 0.15, fract(slot)) * (1.0 - smoothstep(0.85, 1.0, fract(slot)));
         int len = 0;
         for (int i = 0; i < uTextWidth; i++) { if (charAt(i, line) == 0) break; len++; }
-        float h = 0.075, cw = h * 0.6;
+        float h = 0.075, cw = h * 0.8;
         vec2 q = vec2(s.x + float(len) * cw * 0.5, -0.38 - s.y) / vec2(cw, h) + vec2(0.0, 0.5);  // cells, y down
         if (q.y >= -0.2 && q.y < 1.2 && q.x >= -0.3 && q.x < float(len) + 0.3)
             col = mix(col, vec3(0.0), 0.5 * fade);
         if (q.y >= 0.0 && q.y < 1.0 && q.x >= 0.0 && q.x < float(len))
         {
             int c = charAt(int(q.x), line);
-            vec2 g = vec2(0.5 + (fract(q.x) - 0.5) * 0.6, q.y);
+            vec2 g = vec2(0.5 + (fract(q.x) - 0.5) * 0.8, q.y);
             float a = (c > 32 && c < 128) ? texture(uFontTexture, (vec2(c % 16, c / 16) + clamp(g, 0.01, 0.99)) / 16.0).a : 0.0;
             col = mix(col, vec3(1.0, 0.95, 0.7), a * fade);
         }

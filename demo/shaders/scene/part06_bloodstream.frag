@@ -43,12 +43,12 @@ void main()
         }
     }
 
-    // Front layer: the era text for this third scrolls across the middle, entering right and leaving left.
+    // Front layer: the era text for this third enters from the right and scrolls left at a readable speed.
     float third = min(floor(uSceneProgress * 3.0), 2.0);
-    float local = clamp(uSceneProgress * 3.0 - third, 0.0, 1.0);
+    float local = clamp(uSceneProgress * 3.0 - third, 0.0, 1.0);   // 0..1 within the third
     int len = third < 0.5 ? uTextC64Len : (third < 1.5 ? uTextAmigaLen : uTextPCLen);
-    float h = uResolution.y * 0.2, cw = h * 0.5;
-    float x = (px.x - uResolution.x + local * (float(len) * cw + uResolution.x)) / cw;
+    float h = uResolution.y * 0.16, cw = h * 0.8;
+    float x = (px.x - uResolution.x + local * uResolution.x * 3.0) / cw;
     float y = (px.y - uResolution.y * 0.5) / h + 0.5;
     if (x >= 0.0 && x < float(len) && y >= 0.0 && y < 1.0)
     {
@@ -56,7 +56,7 @@ void main()
         int c = third < 0.5 ? code(uTextC64, i) : (third < 1.5 ? code(uTextAmiga, i) : code(uTextPC, i));
         if (c > 32 && c < 128)
         {
-            vec2 g = vec2(0.5 + (fract(x) - 0.5) * 0.5, y);
+            vec2 g = vec2(0.5 + (fract(x) - 0.5) * 0.8, y);
             float a = texture(uFontTexture, (vec2(c % 16, c / 16) + clamp(g, 0.01, 0.99)) / 16.0).a;
             col = mix(col, vec3(1.0, 0.92, 0.88), a);
         }

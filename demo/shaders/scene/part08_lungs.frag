@@ -20,7 +20,7 @@ float textLine(int line, vec2 p, vec2 c, float h)
 {
     int n = 0;
     for (int i = 0; i < uTextWidth; i++) if (charAt(i, line) != 0) n = i + 1;
-    float adv = h * 0.5;
+    float adv = h * 0.62;
     vec2 q = p - vec2(c.x - float(n) * adv * 0.5, c.y - h * 0.5);
     if (q.y < 0.0 || q.y > h) return 0.0;
     int i0 = int(floor(q.x / adv));

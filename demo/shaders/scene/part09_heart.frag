@@ -38,7 +38,7 @@ float word(vec2 p, bool flat_, float h)
 {
     const int BPM[6] = int[6](66, 80, 77, 32, 52, 51);                 // "BPM 43"
     const int FLAT[8] = int[8](70, 76, 65, 84, 76, 73, 78, 69);        // "FLATLINE"
-    float adv = h * 0.5;
+    float adv = h * 0.62;
     vec2 q = p - vec2(0.06, 0.95 - h);
     if (q.y < 0.0 || q.y > h) return 0.0;
     int i = int(floor(q.x / adv));
@@ -81,11 +81,20 @@ void main()
     float dur = uSceneProgress > 0.001 ? uSceneTime / uSceneProgress : 18.0;
     float flatTime = FLAT_AT * dur;
     float span = 3.0;
-    float t = uSceneTime - (1.0 - vUV.x) * span;
-    float dt = span / max(uResolution.x, 1.0);
-    float y = 0.2 + 0.15 * trace(t, flatTime);
-    float slope = 0.15 * (trace(t + dt, flatTime) - trace(t - dt, flatTime)) / (2.0 * dt / span * aspect);
-    float d = abs(vUV.y - y) / sqrt(1.0 + slope * slope);
+    float px = 1.0 / max(uResolution.x, 1.0);
+    float d = 1.0;
+    vec2 prev = vec2(0.0);
+    for (int k = -12; k <= 12; k++)   // distance to the trace drawn as short segments between nearby columns
+    {
+        float x = vUV.x + float(k) * px;
+        vec2 cur = vec2((x - vUV.x) * aspect, 0.2 + 0.15 * trace(uSceneTime - (1.0 - x) * span, flatTime) - vUV.y);
+        if (k > -12)
+        {
+            vec2 e = cur - prev;
+            d = min(d, length(prev + e * clamp(-dot(prev, e) / max(dot(e, e), 1e-9), 0.0, 1.0)));
+        }
+        prev = cur;
+    }
     col += vec3(0.3, 1.0, 0.4) * (smoothstep(0.004, 0.0015, d) + 0.25 * exp(-d * 60.0));
 
     // Heart symbol in the top-right corner, pulsing with each beat until the flatline.

@@ -16,6 +16,8 @@ uniform int uCreditsLines;
 uniform sampler2D uGreetingsData;
 uniform int uGreetingsWidth;
 
+const float ADV = 0.58; // character advance, as a fraction of the character height
+
 int charAt(sampler2D d, int i, int line) { return int(texelFetch(d, ivec2(i, line), 0).r * 255.0 + 0.5); }
 
 int lineLength(sampler2D d, int width, int line)
@@ -28,7 +30,7 @@ int lineLength(sampler2D d, int width, int line)
 // Glyph coverage of the first n chars of row `line`, left edge x0, vertical centre y, characters h tall.
 float textRow(sampler2D d, int n, int line, vec2 p, float x0, float y, float h)
 {
-    float adv = h * 0.5;
+    float adv = h * ADV;
     vec2 q = p - vec2(x0, y - h * 0.5);
     if (q.y < 0.0 || q.y > h) return 0.0;
     int i0 = int(floor(q.x / adv));
@@ -69,7 +71,7 @@ void main()
             float y = i == 0 ? 0.47 : 0.43 - 0.07 * float(i);
             if (abs(p.y - y) > h) continue;
             int n = lineLength(uTextData, uTextWidth, i);
-            float cov = textRow(uTextData, n, i, p, aspect * 0.5 - float(n) * h * 0.25, y, h);
+            float cov = textRow(uTextData, n, i, p, aspect * 0.5 - float(n) * h * ADV * 0.5, y, h);
             col = mix(col, i == 0 ? vec3(1.0, 0.85, 0.4) : vec3(0.9), cov * title);
         }
     }
@@ -79,7 +81,7 @@ void main()
     if (s > 0.0 && s < 1.0 && uCreditsLines > 0)
     {
         float h = 0.055, spacing = 0.085;
-        float x0 = aspect * 0.5 - float(uCreditsWidth) * h * 0.25;
+        float x0 = aspect * 0.5 - float(uCreditsWidth) * h * ADV * 0.5;
         float top = -0.05 + s * (1.1 + float(uCreditsLines) * spacing);
         int k = int(floor((top - p.y) / spacing + 0.5));
         if (k >= 0 && k < uCreditsLines)
@@ -89,12 +91,12 @@ void main()
         }
     }
 
-    // 3) Greetings (0.68 - 1.0): one line scrolling right to left across the bottom.
-    float g = clamp((t - 0.68) / 0.32, 0.0, 1.0);
+    // 3) Greetings (0.5 - 1.0, once the credits have cleared the bottom): one line scrolling right to left across the bottom.
+    float g = clamp((t - 0.5) / 0.5, 0.0, 1.0);
     if (uGreetingsWidth > 0 && g > 0.0)
     {
         float h = 0.07;
-        float x0 = aspect - g * (aspect + float(uGreetingsWidth) * h * 0.5);
+        float x0 = aspect - g * (aspect + float(uGreetingsWidth) * h * ADV);
         float cov = textRow(uGreetingsData, uGreetingsWidth, 0, p, x0, 0.1, h);
         col = mix(col, vec3(1.0, 0.6, 0.3), cov);
     }
