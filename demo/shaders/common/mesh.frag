@@ -66,6 +66,7 @@ void main()
         // Concentric coloured rings on the floor, pulsing with the bass.
         float r = length(vWorldPos.xz);
         float ring = smoothstep(0.35, 0.5, abs(fract(r * 2.0 - uTime * 0.8) - 0.5) * 2.0);
+        ring = mix(ring, 0.55, smoothstep(0.1, 0.4, fwidth(r * 2.0))); // even out rings too fine to draw
         vec3 hue = 0.5 + 0.5 * cos(6.2832 * (r * 0.15 - uTime * 0.1 + vec3(0.0, 0.33, 0.67)));
         base = vec3(0.05) + hue * ring * (0.6 + uBass * 0.8);
     }

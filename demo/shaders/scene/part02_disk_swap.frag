@@ -16,6 +16,7 @@ uniform float uTime;
 const vec3 WB_BLUE = vec3(0.0, 0.33, 0.67);
 const vec3 WHITE = vec3(1.0);
 const vec3 ORANGE = vec3(1.0, 0.53, 0.0);
+const float PXA = 1.4222;   // a virtual pixel is this much wider than tall on the 16:9 frame
 
 int charAt(int i, int line)
 {
@@ -51,7 +52,7 @@ void main()
     if (p.y < 11.0) col = mix(WHITE, WB_BLUE, textLine(p, vec2(4.0, 2.0), 0, 99));
 
     // CLI window: white frame, orange title strip, prompt + typed command, then the loading line.
-    vec2 w0 = vec2(8.0, 20.0), w1 = vec2(206.0, 96.0);
+    vec2 w0 = vec2(8.0, 20.0), w1 = vec2(226.0, 96.0);
     if (all(greaterThanEqual(p, w0)) && all(lessThan(p, w1)))
     {
         bool frame = p.x < w0.x + 2.0 || p.x >= w1.x - 2.0 || p.y >= w1.y - 2.0;
@@ -86,14 +87,14 @@ void main()
         if (q.y >= 0.0 && q.y < 32.0)
         {
             int len = lineLength(3);
-            float cw = 26.0;   // glyphs fill ~80% of their atlas cell
+            float cw = 18.0;   // glyphs fill ~80% of their atlas cell: 0.8 * 32 / PXA
             float total = float(len) * cw + uResolution.x;
             float x = p.x - uResolution.x + mod(uSceneTime * 60.0, total);
             int i = int(floor(x / cw));
             int c = x >= 0.0 ? charAt(i, 3) : 0;
             if (c > 32 && c < 128)
             {
-                vec2 g = vec2(0.5 + (fract(x / cw) - 0.5) * cw / 32.0, q.y / 32.0);
+                vec2 g = vec2(0.5 + (fract(x / cw) - 0.5) * cw * PXA / 32.0, q.y / 32.0);
                 float a = texture(uCopperFont, (vec2(c % 16, c / 16) + clamp(g, 0.01, 0.99)) / 16.0).a;
                 vec3 copper = mix(vec3(1.0, 0.95, 0.4), vec3(0.9, 0.2, 0.05), q.y / 32.0);
                 col = mix(col, copper, a);

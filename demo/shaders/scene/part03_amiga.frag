@@ -17,6 +17,8 @@ uniform float uSceneTime;
 uniform float uSceneProgress;
 uniform float uTime;
 
+const float PXA = 1.4222;   // a virtual pixel is this much wider than tall on the 16:9 frame
+
 // Glyph coverage of code c, g = position in a cell of width/height ratio `narrow` (centre part of the atlas cell).
 float glyph(int c, vec2 g, float narrow)
 {
@@ -32,7 +34,7 @@ void main()
     if (uTextOnly == 1)
     {
         // Patch-a-tron lines, centred in the lower part, 14 px tall, each on a dark strip.
-        float h = 14.0, cw = 11.5;
+        float h = 14.0, cw = 8.0;
         float top = 250.0 - float(uPatchLines) * (h + 4.0);
         int line = int(floor((p.y - top) / (h + 4.0)));
         float y = p.y - top - float(line) * (h + 4.0);
@@ -51,7 +53,7 @@ void main()
             if (x >= 0.0 && i < len)
             {
                 int c = int(texelFetch(uPatchText, ivec2(i, line), 0).r * 255.0 + 0.5);
-                float a = glyph(c, vec2(fract(x / cw), y / h), cw / h);
+                float a = glyph(c, vec2(fract(x / cw), y / h), cw * PXA / h);
                 outc = mix(outc, vec4(1.0, 0.85, 0.3, 1.0), a);
             }
         }
@@ -84,7 +86,7 @@ void main()
     if (p.y >= 76.0 && p.y < 96.0)
     {
         col *= 0.3;
-        float h = 16.0, cw = 13.0;
+        float h = 16.0, cw = 9.0;
         float total = float(uTagLen) * cw + uResolution.x;
         float x = p.x - uResolution.x + mod(uSceneTime * 50.0, total);
         int i = int(floor(x / cw));
@@ -92,7 +94,7 @@ void main()
         if (x >= 0.0 && i < uTagLen && y >= 0.0 && y < h)
         {
             int ch = int(texelFetch(uTagText, ivec2(i, 0), 0).r * 255.0 + 0.5);
-            float a = glyph(ch, vec2(fract(x / cw), y / h), cw / h);
+            float a = glyph(ch, vec2(fract(x / cw), y / h), cw * PXA / h);
             col = mix(col, mix(vec3(1.0, 0.9, 0.5), vec3(1.0, 0.4, 0.2), y / h), a);
         }
     }
