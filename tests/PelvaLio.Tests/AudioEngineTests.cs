@@ -142,3 +142,21 @@ public class AudioEngineTests
         Assert.False(audio.IsPlaying);
     }
 }
+
+[Collection("Program")]
+public class MusicTests
+{
+    [Fact]
+    public void TheHeartPartCrossfadesToTheOrchestralTrackAndTheNextPartBack()
+    {
+        var output = DemoProcess.RunInRepo("--start", "159", "--capture-at", "161", "--720p",
+            "--screenshot", Path.Combine(Directory.CreateTempSubdirectory("pelvalio-music").FullName, "shot.png"));
+
+        var lines = output.Split('\n').Where(l => l.StartsWith("[Playing]") || l.StartsWith("[Audio] Cross")).ToArray();
+        Assert.Equal(new[]
+        {
+            "[Playing] Part 09: Heart Tribute", "[Audio] Crossfading to abm_orchestral.wav",
+            "[Playing] Part 10: Nerve Network", "[Audio] Crossfading to abm_synthwave.wav",
+        }, lines);
+    }
+}
