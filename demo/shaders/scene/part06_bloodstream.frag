@@ -26,10 +26,11 @@ void main()
     float flow = 0.5 + 0.5 * sin(vUV.y * 9.0 + sin(vUV.x * 3.0 + uTime) * 1.5 - uTime * 2.0);
     vec3 col = mix(vec3(0.02, 0.0, 0.0), vec3(0.45, 0.02, 0.04), flow * (0.7 + 0.3 * uBass));
 
-    // Back layer: every third row of a 25-row grid carries the C64-era text, alternate rows scroll opposite ways.
+    // Back layer: every third row of a 25-row grid (clear of the middle band) carries the C64-era text,
+    // alternate rows scroll opposite ways.
     float cell = uResolution.y / 25.0;
     int row = int(px.y / cell);
-    if (row % 3 == 1 && uTextC64Len > 0)
+    if (row % 3 == 1 && (row < 10 || row > 14) && uTextC64Len > 0)
     {
         float dir = (row / 3) % 2 == 0 ? 1.0 : -1.0;
         float x = px.x / cell + dir * uTime * 6.0 + float(row) * 7.0;
