@@ -397,7 +397,7 @@ public class DemoEngine : IDisposable
             // Switch audio mode on scene change
             var scenes = _config!.Timeline.Scenes;
             // The config scene at the same index supplies the audio mode and music choice.
-            if (scenes != null && curIdx < scenes.Count)
+            if (scenes != null && curIdx >= 0 && curIdx < scenes.Count)
             {
                 var sc = scenes[curIdx];
                 // Matching ignores case. A null or unknown mode gives Modern.

@@ -53,6 +53,17 @@ public class PartsTests
     }
 
     [Fact]
+    public void PastTheLastPartTheDemoGoesOnWithNoScene()
+    {
+        var shot = Path.Combine(Directory.CreateTempSubdirectory("pelvalio-end").FullName, "end.png");
+        var output = DemoProcess.RunInRepo("--start", "221.5", "--capture-at", "222.5", "--screenshot", shot, "--720p", "--noaudio");
+
+        Assert.Contains("[Playing] unknown", output);
+        Assert.DoesNotContain("[FATAL]", output);
+        Assert.True(File.Exists(shot));
+    }
+
+    [Fact]
     public void EveryTextKeyThePartsReadHoldsText()
     {
         var text = new TextDataManager(null!, Path.Combine(DemoProcess.RepoRoot, "assets", "text.json"));
