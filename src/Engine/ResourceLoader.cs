@@ -97,9 +97,9 @@ public class ResourceLoader
         // one temp file. An existing temp file is overwritten.
         string tempPath = Path.Combine(tempDir, Path.GetFileName(path));
 
+        using (stream)
         using (var fs = File.Create(tempPath))
             stream.CopyTo(fs);
-        stream.Dispose();
 
         return tempPath;
     }

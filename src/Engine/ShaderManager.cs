@@ -188,7 +188,9 @@ public class ShaderManager : IDisposable
     private uint CompileProgram(string vertSource, string fragSource, string name)
     {
         var vert = CompileShader(ShaderType.VertexShader, vertSource, name + ".vert");
-        var frag = CompileShader(ShaderType.FragmentShader, fragSource, name + ".frag");
+        uint frag;
+        try { frag = CompileShader(ShaderType.FragmentShader, fragSource, name + ".frag"); }
+        catch { _gl.DeleteShader(vert); throw; }
 
         var program = _gl.CreateProgram();
         _gl.AttachShader(program, vert);

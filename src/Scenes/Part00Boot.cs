@@ -65,5 +65,6 @@ public class Part00Boot : IScene
     public void Unload(GL gl)
     {
         _font?.Dispose();
+        gl.DeleteTexture(_bootTextTex);
     }
 }

@@ -97,5 +97,6 @@ public class Part02DiskSwap : IScene
     public void Unload(GL gl)
     {
         _font?.Dispose();
+        gl.DeleteTexture(_diskTextTex);
     }
 }

@@ -487,5 +487,10 @@ public class Part03AmigaScene : IScene
     {
         _font?.Dispose();
         foreach (var pose in _poses) pose?.Dispose();
+        _sphereMesh?.Dispose();
+        _cubeMesh?.Dispose();
+        _wireframeMesh?.Dispose();
+        _floorQuad?.Dispose();
+        _logoQuad?.Dispose();
     }
 }

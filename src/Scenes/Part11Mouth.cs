@@ -113,6 +113,7 @@ public class Part11Mouth : IScene
 
     {
 
+        gl.DeleteTexture(_mouthTextTex);
     }
 
 }

@@ -373,6 +373,9 @@ public class Part12Escape : IScene
         _manMesh?.Dispose();
 
         _youngMesh?.Dispose();
+        _explosionSphere?.Dispose();
+        _floorQuad?.Dispose();
+        gl.DeleteTexture(_escapeTextTex);
 
     }
 

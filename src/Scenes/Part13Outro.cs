@@ -83,7 +83,7 @@ public class Part13Outro : IScene
 
         {
 
-            // 0 marks the logo as absent, so Render skips binding it.
+            // 0 marks the logo as absent; Render then binds no texture for it.
             _logoTexture = 0;
 
         }
@@ -133,10 +133,8 @@ public class Part13Outro : IScene
         _shaders.SetGlobalUniforms(_program, sync, sync.ScreenWidth, sync.ScreenHeight);
         gl.ActiveTexture(TextureUnit.Texture0);
 
-        // With no logo, unit 0 keeps its previous binding.
-        if (_logoTexture != 0)
-
-            gl.BindTexture(TextureTarget.Texture2D, _logoTexture);
+        // With no logo, 0 unbinds unit 0, so no earlier scene's picture is drawn as the logo.
+        gl.BindTexture(TextureTarget.Texture2D, _logoTexture);
 
         _shaders.SetUniform(_program, "uLogoTexture", 0);
 
@@ -184,6 +182,7 @@ public class Part13Outro : IScene
     {
 
         _font?.Dispose();
+        gl.DeleteTexture(_titleTextTex);
 
     }
 
