@@ -21,11 +21,11 @@ public class DemoConfig
 
     public void Load()
     {
-        var path = Path.Combine(_assetBase, "timeline.json");
-        var json = File.Exists(path) ? File.ReadAllText(path) : _resources.GetString("assets/timeline.json");
+        // ResourceLoader looks on disk first, then in the embedded resources.
+        var json = _resources.GetString("assets/timeline.json");
         if (json == null)
         {
-            Console.WriteLine("[Config] timeline.json not found");
+            Console.WriteLine($"[Config] timeline.json not found in {_assetBase}");
             return;
         }
         Timeline = JsonSerializer.Deserialize<TimelineConfig>(json,
