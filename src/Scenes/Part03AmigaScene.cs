@@ -290,10 +290,9 @@ public class Part03AmigaScene : IScene
             float ballZ = MathF.Cos(ballOrbit) * 0.5f;
 
             float ballScale = 0.30f + sync.Bass * 0.06f;
-            // Spin in radians is localTime × 1.5 because PoseHoldTime doubles as the rate.
-            // Changing it also changes the morphing shape's spin.
-            float total = localTime * PoseHoldTime;
-            var ballModel = Matrix4x4.CreateScale(ballScale) * Matrix4x4.CreateRotationY(total) * Matrix4x4.CreateTranslation(ballX, ballBaseH, ballZ);
+            // Spin in radians is localTime × 1.5, the same rate as the morphing shape's.
+            float ballSpin = localTime * 1.5f;
+            var ballModel = Matrix4x4.CreateScale(ballScale) * Matrix4x4.CreateRotationY(ballSpin) * Matrix4x4.CreateTranslation(ballX, ballBaseH, ballZ);
             MatrixHelper.SetMatrix(gl, _meshProgram, "uModel", ballModel);
 
             _shaders.SetUniform(_meshProgram, "uDiscoBall", 1);
@@ -422,7 +421,7 @@ public class Part03AmigaScene : IScene
 
             if (currentMesh != null)
             {
-                float totalRotate = localTime * PoseHoldTime;
+                float totalRotate = localTime * 1.5f;
                 float sonicTilt = localTime * 0.5f;
                 var sonicModel = Matrix4x4.CreateScale(sonicScale) *
                     Matrix4x4.CreateRotationY(totalRotate) *

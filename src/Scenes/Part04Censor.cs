@@ -174,7 +174,7 @@ public class Part04Censor : IScene
             float camY = 0.8f;
             var camPos = new Vector3(0, camY, camDist);
             var camTarget = new Vector3(0, 0.7f, 0);
-            float scale = MorphDuration;
+            float scale = 0.6f;
             var model = Matrix4x4.CreateScale(scale) * Matrix4x4.CreateRotationY(MathF.PI) * Matrix4x4.CreateTranslation(0, 0.96f * scale, 0);
             var view = Matrix4x4.CreateLookAt(camPos, camTarget, Vector3.UnitY);
             // Falls back to 16:9 when the width is zero.

@@ -174,7 +174,7 @@ public class Part07Liver : IScene
 
             // The blended point-only draw runs while offsetX > 0.30, which is until p ≈ 0.205.
             // Between 0.196 and 0.205 the points draw without glow.
-            if (offsetX > BootEnd)
+            if (offsetX > 0.3f)
             {
                 gl.Enable(EnableCap.Blend);
                 _liverMesh.Draw(gl, positionsOnly: true);
@@ -220,10 +220,10 @@ public class Part07Liver : IScene
             _shaders.SetUniform(_meshProgram, "uExplode", 0f);
             BindTexture(gl, _pipeTex);
             // Rotations are in radians about X, Y and Z; 1.57 is roughly a quarter turn.
-            DrawPipe(gl, new Vector3(0.8f, BootEnd, -2.2f), new Vector3(0f, 0f, 0f), 0.7f * pipeT);
+            DrawPipe(gl, new Vector3(0.8f, 0.3f, -2.2f), new Vector3(0f, 0f, 0f), 0.7f * pipeT);
             DrawPipe(gl, new Vector3(3.8f, 2.2f, -3f), new Vector3(0f, 1.57f, 0f), 0.6f * pipeT);
             DrawPipe(gl, new Vector3(0f, 0.2f, -1f), new Vector3(0f, 0.7f, 0.1f), 0.8f * pipeT);
-            DrawPipe(gl, new Vector3(-1f, 1f, 0f), new Vector3(BootEnd, -0.4f, 0f), 0.55f * pipeT);
+            DrawPipe(gl, new Vector3(-1f, 1f, 0f), new Vector3(0.3f, -0.4f, 0f), 0.55f * pipeT);
             DrawPipe(gl, new Vector3(3.5f, 1f, -5f), new Vector3(0f, 0.2f, 0f), 0.65f * pipeT);
         }
 
@@ -252,9 +252,9 @@ public class Part07Liver : IScene
                 Vector3 psize;
                 // First 30% of the loop: rise from near the floor to (2.5, 1.5, -3), the tank's
                 // translation.
-                if (pt < BootEnd)
+                if (pt < 0.3f)
                 {
-                    float tp = pt / BootEnd;
+                    float tp = pt / 0.3f;
                     psize = Vector3.Lerp(new Vector3(1.8f + seed * 0.4f, 0.1f, -2f - seed * 0.5f),
                                          new Vector3(2.5f, 1.5f, -3f), tp);
                 }
@@ -262,12 +262,12 @@ public class Part07Liver : IScene
                 {
                     // Middle leg, pt 0.3 to 0.6: one full turn of radius 0.5 to 0.9 around the
                     // tank's vertical axis while climbing 1.2.
-                    float tp = (pt - BootEnd) / BootEnd;
+                    float tp = (pt - 0.3f) / 0.3f;
                     float angle = tp * MathF.PI * 2f + seed * MathF.PI * 2f;
                     float radius = 0.5f + seed * 0.4f;
                     psize = new Vector3(
                         2.5f + MathF.Cos(angle) * radius,
-                        1.2f + tp * 1.2f + seed * BootEnd,
+                        1.2f + tp * 1.2f + seed * 0.3f,
                         -3f + MathF.Sin(angle) * radius);
                 }
                 else
@@ -276,7 +276,7 @@ public class Part07Liver : IScene
                     // translation.
                     float tp = (pt - 0.6f) / 0.4f;
                     psize = Vector3.Lerp(new Vector3(2f + seed * 0.2f, 2f, -2.5f),
-                                         new Vector3(-0.8f + seed * BootEnd, 1.8f + seed * 0.2f, -1f), tp);
+                                         new Vector3(-0.8f + seed * 0.3f, 1.8f + seed * 0.2f, -1f), tp);
                 }
 
                 // A per-particle wobble of ±0.08 in X and ±0.06 in Y is added on top of the path.
@@ -292,7 +292,7 @@ public class Part07Liver : IScene
                 float colR, colG, colB;
                 // The tint follows the leg: orange while rising, green while circling the tank,
                 // yellow-green while heading to the liver.
-                if (pt < BootEnd) { colR = 0.8f; colG = 0.4f; colB = 0.1f; }
+                if (pt < 0.3f) { colR = 0.8f; colG = 0.4f; colB = 0.1f; }
                 else if (pt < 0.6f) { colR = 0.2f; colG = 0.8f; colB = 0.15f; }
                 else { colR = 0.7f; colG = 0.8f; colB = 0.2f; }
                 _shaders.SetUniform(_meshProgram, "uParticleTint", colR, colG, colB);
