@@ -40,7 +40,7 @@ public class DemoEngine : IDisposable
     private int _renderWidth = 1920;
     private int _renderHeight = 1080;
     private string? _primaryMusicPath;
-    private string? _secondModPath;
+    private string? _orchestralMusicPath;
     private bool _recordMode;
     private float _recordDuration;
     private int _lastSceneIndex = -1;
@@ -211,10 +211,10 @@ public class DemoEngine : IDisposable
                 ?? resourceLoader.GetFilePath(_config.Timeline.MusicFile);
         var orchPath = _config?.Timeline.OrchestralFile;
         if (orchPath != null)
-            _secondModPath = resourceLoader.GetFilePath("assets/" + orchPath)
+            _orchestralMusicPath = resourceLoader.GetFilePath("assets/" + orchPath)
                 ?? resourceLoader.GetFilePath(orchPath);
-        if (_secondModPath == null)
-            _secondModPath = resourceLoader.GetFilePath("assets/music/abm_orchestral.wav");
+        if (_orchestralMusicPath == null)
+            _orchestralMusicPath = resourceLoader.GetFilePath("assets/music/abm_orchestral.wav");
         if (musicPath == null)
             musicPath = resourceLoader.GetFilePath("assets/music/abm_synthwave.wav");
         if (musicPath != null)
@@ -410,12 +410,12 @@ public class DemoEngine : IDisposable
                 _audio.SetMode(mode);
 
                 // Orchestral swap via music flag in the scene config
-                if (_secondModPath != null)
+                if (_orchestralMusicPath != null)
                 {
                     // Only "orchestral" selects the second track; any other value returns to the
                     // primary track. The result is empty if there is no primary track.
                     var wantPath = sc.Music?.ToLower() == "orchestral"
-                        ? _secondModPath
+                        ? _orchestralMusicPath
                         : _primaryMusicPath ?? "";
                     // The track switches only when it differs, so consecutive scenes sharing a
                     // track play on without a restart.

@@ -56,7 +56,7 @@ public class Part03AmigaScene : IScene
     /// This holds the last DanceSequence index. Starting at -1 makes the first advance pick index
     /// 0.
     /// </summary>
-    private int _lastBeatNumber = -1;
+    private int _lastSequenceIndex = -1;
 
     /// <summary>
     /// Position in this array is the pose number used by DanceSequence, _poses, _poseTextures and
@@ -136,8 +136,8 @@ public class Part03AmigaScene : IScene
         {
             _poseTimer = 0f;
             // Wraps the sequence: after index 7 comes (7 + 1) % 8 = 0.
-            int sequenceIndex = (_lastBeatNumber + 1) % DanceSequence.Length;
-            _lastBeatNumber = sequenceIndex;
+            int sequenceIndex = (_lastSequenceIndex + 1) % DanceSequence.Length;
+            _lastSequenceIndex = sequenceIndex;
             int nextPoseIdx = DanceSequence[sequenceIndex];
             // A repeated pose, as with the two leading zeros, starts no morph and is simply held
             // for another 1.5 s.
@@ -313,10 +313,10 @@ public class Part03AmigaScene : IScene
         if (!discoPhase && poseMesh != null)
         {
             // Fade in at the start of the dance phase (0.4–0.48)
-            float phase1Fade = Math.Clamp((t - 0.4f) / 0.08f, 0f, 1f);
-            // Example: at t = 0.44, phase1Fade is 0.5 and poseExplode 0.1; it reaches 0 at t =
+            float danceFadeIn = Math.Clamp((t - 0.4f) / 0.08f, 0f, 1f);
+            // Example: at t = 0.44, danceFadeIn is 0.5 and poseExplode 0.1; it reaches 0 at t =
             // 0.48.
-            float poseExplode = (1f - phase1Fade) * 0.2f;
+            float poseExplode = (1f - danceFadeIn) * 0.2f;
 
             // Set up model/view/projection matrices
             MatrixHelper.SetMatrix(gl, _meshProgram, "uModel", poseModel);

@@ -62,11 +62,11 @@ public class Part07Liver : IScene
         _floorQuad = PrimitiveMeshes.CreateQuad(gl, 24f);
         _particleSphere = PrimitiveMeshes.CreateSphere(gl, 24, 16);
 
-        _overlayTextTex = assets.TextData.GetMultiLineTexture("overlays.liver", out var offsets);
+        _overlayTextTex = assets.TextData.GetMultiLineTexture("overlays.liver", out var lineLengths);
         // The widest line sets the text width. With no lines the width is 1, which also keeps Max
         // off an empty array.
-        _overlayTextWidth = offsets.Length > 0 ? offsets.Max() : 1;
-        _overlayTextLines = offsets.Length;
+        _overlayTextWidth = lineLengths.Length > 0 ? lineLengths.Max() : 1;
+        _overlayTextLines = lineLengths.Length;
     }
 
     public void Update(SyncData sync) { }
@@ -115,9 +115,9 @@ public class Part07Liver : IScene
         // Floor — liquid surface
         if (_floorQuad != null)
         {
-            var boot = Matrix4x4.CreateRotationX(-MathF.PI / 2f) *
+            var floorModel = Matrix4x4.CreateRotationX(-MathF.PI / 2f) *
                        Matrix4x4.CreateTranslation(0f, 0f, 0f);
-            MatrixHelper.SetMatrix(gl, _meshProgram, "uModel", boot);
+            MatrixHelper.SetMatrix(gl, _meshProgram, "uModel", floorModel);
             _shaders.SetUniform(_meshProgram, "uLightDir", 0.2f, 0.4f, 0.3f);
             // Liquid floor shading is on only for this draw and is switched off right after, so
             // later meshes don't inherit it.
@@ -249,13 +249,13 @@ public class Part07Liver : IScene
                 float spawnRate = 0.08f + seed * 0.12f;
                 float pt = (seed + t * spawnRate) % 1f;
 
-                Vector3 psize;
+                Vector3 particlePos;
                 // First 30% of the loop: rise from near the floor to (2.5, 1.5, -3), the tank's
                 // translation.
                 if (pt < 0.3f)
                 {
                     float tp = pt / 0.3f;
-                    psize = Vector3.Lerp(new Vector3(1.8f + seed * 0.4f, 0.1f, -2f - seed * 0.5f),
+                    particlePos = Vector3.Lerp(new Vector3(1.8f + seed * 0.4f, 0.1f, -2f - seed * 0.5f),
                                          new Vector3(2.5f, 1.5f, -3f), tp);
                 }
                 else if (pt < 0.6f)
@@ -265,7 +265,7 @@ public class Part07Liver : IScene
                     float tp = (pt - 0.3f) / 0.3f;
                     float angle = tp * MathF.PI * 2f + seed * MathF.PI * 2f;
                     float radius = 0.5f + seed * 0.4f;
-                    psize = new Vector3(
+                    particlePos = new Vector3(
                         2.5f + MathF.Cos(angle) * radius,
                         1.2f + tp * 1.2f + seed * 0.3f,
                         -3f + MathF.Sin(angle) * radius);
@@ -275,17 +275,17 @@ public class Part07Liver : IScene
                     // Last 40% of the loop: fly from above the tank to near the liver's
                     // translation.
                     float tp = (pt - 0.6f) / 0.4f;
-                    psize = Vector3.Lerp(new Vector3(2f + seed * 0.2f, 2f, -2.5f),
+                    particlePos = Vector3.Lerp(new Vector3(2f + seed * 0.2f, 2f, -2.5f),
                                          new Vector3(-0.8f + seed * 0.3f, 1.8f + seed * 0.2f, -1f), tp);
                 }
 
                 // A per-particle wobble of ±0.08 in X and ±0.06 in Y is added on top of the path.
-                psize.X += MathF.Sin(t * (1.5f + seed * 2f) + seed * 10f) * 0.08f;
-                psize.Y += MathF.Cos(t * (1.2f + seed * 1.5f) + seed * 7f) * 0.06f;
+                particlePos.X += MathF.Sin(t * (1.5f + seed * 2f) + seed * 10f) * 0.08f;
+                particlePos.Y += MathF.Cos(t * (1.2f + seed * 1.5f) + seed * 7f) * 0.06f;
 
                 // Sphere scale grows with the seed, from 0.015 upward.
                 var model = Matrix4x4.CreateScale(0.015f + seed * 0.025f) *
-                            Matrix4x4.CreateTranslation(psize);
+                            Matrix4x4.CreateTranslation(particlePos);
                 MatrixHelper.SetMatrix(gl, _meshProgram, "uModel", model);
 
                 _shaders.SetUniform(_meshProgram, "uParticleGlow", 1);

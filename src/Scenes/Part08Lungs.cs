@@ -33,11 +33,11 @@ public class Part08Lungs : IScene
         try { _bebasFont = assets.LoadTexture("fonts/bebas-atlas-64px.png", false, true); }
         catch { }
 
-        _overlayTextTex = assets.TextData.GetMultiLineTexture("overlays.lungs", out var offsets);
+        _overlayTextTex = assets.TextData.GetMultiLineTexture("overlays.lungs", out var lineLengths);
         // The widest line sets the width. It is 1 when there are no lines, which keeps Max off an
         // empty array.
-        _overlayTextWidth = offsets.Length > 0 ? offsets.Max() : 1;
-        _overlayTextLines = offsets.Length;
+        _overlayTextWidth = lineLengths.Length > 0 ? lineLengths.Max() : 1;
+        _overlayTextLines = lineLengths.Length;
 
         _airParticles = PrimitiveMeshes.CreateSphere(gl, 16, 12);
         _lungsMesh = assets.LoadModel(gl, "lungs-3d.glb");

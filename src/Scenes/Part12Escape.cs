@@ -34,7 +34,7 @@ public class Part12Escape : IScene
 
     private MeshData? _manMesh;
 
-    private uint _meshTexture;
+    private uint _manTexture;
 
     private MeshData? _youngMesh;
 
@@ -82,7 +82,7 @@ public class Part12Escape : IScene
         _escapeTextTex = td.CreatePackedTexture(escapeLines, out _, out _escapeTextWidth);
         _escapeTextLines = escapeLines.Length;
         _manMesh = assets.LoadModel(gl, "beer-gut-standing-textured.glb");
-        _meshTexture = assets.LoadModelTexture(gl, "beer-gut-standing-textured.glb");
+        _manTexture = assets.LoadModelTexture(gl, "beer-gut-standing-textured.glb");
         _youngMesh = assets.LoadModel(gl, "young-man-1996-textured.glb");
         _youngTexture = assets.LoadModelTexture(gl, "young-man-1996-textured.glb");
 
@@ -155,10 +155,10 @@ public class Part12Escape : IScene
             // Camera stays at ground level throughout room scene
             float manBaseY = 1.1f;
 
-            // Used as the eye's Z distance: 0.5 at 0.40, 2.0 from 0.62, 3.0 from 0.75.
-            float heightAboveGround = 0.5f + room_t * 1.5f + gravity_t * 1.0f;
+            // 0.5 at 0.40, 2.0 from 0.62, 3.0 from 0.75.
+            float eyeDistance = 0.5f + room_t * 1.5f + gravity_t * 1.0f;
 
-            Vector3 eye = new Vector3(0f, manBaseY, heightAboveGround);
+            Vector3 eye = new Vector3(0f, manBaseY, eyeDistance);
 
             Vector3 target = new Vector3(0f, manBaseY, 0f);
 
@@ -338,14 +338,14 @@ public class Part12Escape : IScene
 
                 MatrixHelper.SetMatrix(gl, _meshProgram, "uModel", manModel);
 
-                bool hasMeshTexture = _meshTexture != 0;
+                bool hasMeshTexture = _manTexture != 0;
                 _shaders.SetUniform(_meshProgram, "uHasTexture", hasMeshTexture ? 1 : 0);
                 if (hasMeshTexture)
                 {
                     // Unit 2 also holds the overlay text, but the background pass has already
                     // drawn with it and rebinds it each frame.
                     gl.ActiveTexture(TextureUnit.Texture2);
-                    gl.BindTexture(TextureTarget.Texture2D, _meshTexture);
+                    gl.BindTexture(TextureTarget.Texture2D, _manTexture);
                     _shaders.SetUniform(_meshProgram, "uMeshTexture", 2);
                 }
 

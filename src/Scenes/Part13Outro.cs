@@ -29,7 +29,7 @@ public class Part13Outro : IScene
 
     private FontRenderer _font = null!;
 
-    private uint _bebasFont;
+    private uint _sourceSansFont;
 
     private uint _program;
 
@@ -57,7 +57,7 @@ public class Part13Outro : IScene
         _font = new FontRenderer(gl, cols: 40, rows: 25);
 
         // A failed load leaves 0, and Render falls back to the FontRenderer atlas.
-        try { _bebasFont = assets.LoadTexture("fonts/sourcesans-atlas-64px.png", false, true); } catch { }
+        try { _sourceSansFont = assets.LoadTexture("fonts/sourcesans-atlas-64px.png", false, true); } catch { }
 
         _program = shaders.LoadProgram(
 
@@ -140,7 +140,7 @@ public class Part13Outro : IScene
 
         gl.ActiveTexture(TextureUnit.Texture1);
 
-        gl.BindTexture(TextureTarget.Texture2D, _bebasFont != 0 ? _bebasFont : _font.FontTexture);
+        gl.BindTexture(TextureTarget.Texture2D, _sourceSansFont != 0 ? _sourceSansFont : _font.FontTexture);
 
         _shaders.SetUniform(_program, "uFontTexture", 1);
         gl.ActiveTexture(TextureUnit.Texture2);
