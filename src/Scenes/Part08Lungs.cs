@@ -205,7 +205,7 @@ public class Part08Lungs : IScene
             gl.UseProgram(_bgProgram);
             _shaders.SetGlobalUniforms(_bgProgram, sync, w, h);
             gl.ActiveTexture(TextureUnit.Texture0);
-            gl.BindTexture(TextureTarget.Texture2D, _bebasFont != 0 ? _bebasFont : 0);
+            gl.BindTexture(TextureTarget.Texture2D, _bebasFont);
             _shaders.SetUniform(_bgProgram, "uFontTexture", 0);
 
             // Text data goes on unit 5 here, where Part 07 uses unit 4.

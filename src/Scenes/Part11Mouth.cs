@@ -107,7 +107,7 @@ public class Part11Mouth : IScene
 
 
     /// <summary>
-    /// Nothing is released here.
+    /// Only the packed text texture is released here; the loaded textures belong to AssetManager.
     /// </summary>
     public void Unload(GL gl)
 

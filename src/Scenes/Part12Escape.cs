@@ -164,9 +164,6 @@ public class Part12Escape : IScene
 
 
 
-            bool shouldDrawMan = true;
-
-
             Matrix4x4 view = Matrix4x4.CreateLookAt(eye, target, Vector3.UnitY);
             Matrix4x4 projection = Matrix4x4.CreatePerspectiveFieldOfView(
                 MathF.PI / 3.6f,
@@ -174,7 +171,7 @@ public class Part12Escape : IScene
                 0.5f, 50f);
 
             // Room floor
-            if (_floorQuad != null && shouldDrawMan)
+            if (_floorQuad != null)
 
             {
 
@@ -298,7 +295,7 @@ public class Part12Escape : IScene
                 _shaders.SetUniform(_meshProgram, "uParticleGlow", 0);
                 _shaders.SetUniform(_meshProgram, "uExplode", 0f);
             }
-            else if (shouldDrawMan && useYoungMan && _youngMesh != null)
+            else if (useYoungMan && _youngMesh != null)
 
             {
                 float ymScale = 0.6f;
@@ -321,7 +318,7 @@ public class Part12Escape : IScene
                 _youngMesh.Draw(gl, useTextures: false);
 
             }
-            else if (shouldDrawMan)
+            else
 
             {
 

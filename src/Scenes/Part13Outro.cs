@@ -98,7 +98,7 @@ public class Part13Outro : IScene
             td.GetText("credits.weBreak"),
             td.GetText("credits.escToExit"),
         };
-        _titleTextTex = td.CreatePackedTexture(titleLines, out var titleLengths, out _titleTextWidth);
+        _titleTextTex = td.CreatePackedTexture(titleLines, out _, out _titleTextWidth);
         _titleTextLines = titleLines.Length;
 
         // Credits
