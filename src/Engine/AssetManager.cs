@@ -23,6 +23,8 @@ public class AssetManager : IDisposable
         _gl = gl;
         _assetBase = assetBase;
         _resources = resources;
+        // GetString already looked on disk, so the path form only stands for a missing file,
+        // which TextDataManager reads as empty texts.
         var json = _resources.GetString("assets/text.json");
         TextData = json != null
             ? new TextDataManager(gl, json, fromString: true)

@@ -11,7 +11,7 @@ public static class C64Font
 
     // One glyph per entry, indexed from FirstCode. Each hex pair is one row, top row in the
     // most significant byte, so the digits read top to bottom like the rows on screen.
-    private static readonly ulong[] _glyphs =
+    private static readonly ulong[] Glyphs =
     {
         0x0000000000000000, // space
         0x3030303030003000, // !
@@ -116,9 +116,9 @@ public static class C64Font
     /// </summary>
     public static IEnumerable<(int, byte[])> GetCharacters()
     {
-        for (int i = 0; i < _glyphs.Length; i++)
+        for (int i = 0; i < Glyphs.Length; i++)
         {
-            ulong glyph = _glyphs[i];
+            ulong glyph = Glyphs[i];
             var bitmap = new byte[8];
             for (int row = 0; row < 8; row++)
                 bitmap[row] = (byte)(glyph >> (56 - row * 8));
